@@ -104,6 +104,10 @@ namespace OCTOguardX.Native.Tests
             Assert.Equal(File.ReadAllBytes(Path.Combine(root, "release", "OCTOguardX-Upgrade.exe")),
                 File.ReadAllBytes(Path.Combine(install, "OCTOguardX-Upgrade.exe")));
             Assert.False(Directory.Exists(unused));
+
+            // Run again from inside the installation, with that folder as the target.
+            Assert.Equal(0, Exit(Start("OCTOguardX-Upgrade.exe", "install", "--target", install, "--quiet")));
+            Assert.Equal("new EULA.txt", File.ReadAllText(Path.Combine(install, "EULA.txt")));
         }
 
         [Fact]

@@ -86,9 +86,12 @@ namespace OCTOguardX.Native
                             Directory.CreateDirectory(dstParent);
                         }
                         // Files not in the list are never touched, which is how other files in the
-                        // target survive.
-                        File.Copy(src, dst, true);
-                        copied++;
+                        // target survive. When running from inside the target, each file is already in place.
+                        if (!string.Equals(Path.GetFullPath(src), Path.GetFullPath(dst), StringComparison.OrdinalIgnoreCase))
+                        {
+                            File.Copy(src, dst, true);
+                            copied++;
+                        }
                     }
                 }
 
